@@ -53,7 +53,7 @@ namespace TasksService
                     sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                 }
 
-                _connectionString = $@"Server={srvname};database=nortedor;integrated security=false;user id=sa;password={"YOUR_PASSWORD"};Persist Security Info=false;MultipleActiveResultSets=True;Connection Timeout=30;Application Name=Nexus Tasks Service;Max Pool Size=300;Pooling=true;TransparentNetworkIPResolution=False";
+                _connectionString = $@"Server={srvname};database=nortedor;integrated security=false;user id=sa;password={"YOUR_PASSWORD"};Persist Security Info=false;MultipleActiveResultSets=True;Connection Timeout=30;Application Name=Nexus Tasks Service;Max Pool Size=300;Pooling=true";
                 VerificareConexiune();
 
                 // Subscribed only after the connection check, because the handler opens its own

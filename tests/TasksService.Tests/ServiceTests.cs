@@ -1,0 +1,65 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace TasksService.Tests
+{
+    [Collection("NORTEDOR")]
+    public class ServiceTests
+    {
+        private static string LogFile => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", $"log_x_{DateTime.Now:yyyy-MM-dd}.txt");
+
+        internal static string[] LogLines() => File.Exists(LogFile) ? File.ReadAllLines(LogFile) : [];
+
+        [Fact]
+        public void Log_AppendsBothLinesInOrderToTheDayFile()
+        {
+            string first = Guid.NewGuid().ToString(), second = Guid.NewGuid().ToString();
+
+            TasksService.Log(first);
+            TasksService.Log(second);
+
+            string[] lines = LogLines();
+            int Line(string text) => Array.FindIndex(lines, l => Regex.IsMatch(l, $@"^\[\d{{4}}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{{3}}\] {text}$"));
+            Assert.True(Line(first) >= 0 && Line(second) > Line(first), string.Join("\n", lines));
+        }
+
+        [Fact]
+        public void StartDebugThenStopDebug_LogsStartThenStop()
+        {
+            int before = LogLines().Length;
+
+            var service = new TasksService();
+            service.StartDebug();
+            service.StopDebug();
+
+            string[] lines = LogLines().Skip(before).ToArray();
+            int start = Array.FindIndex(lines, l => l.EndsWith("] --- START ---"));
+            Assert.True(start >= 0 && Array.FindIndex(lines, l => l.EndsWith("] --- STOP ---")) > start, string.Join("\n", lines));
+            Assert.DoesNotContain(lines.Take(start), l => l.Contains("Exception"));
+        }
+
+        [Fact]
+        public void InstallUtil_RunsTheProjectInstallerOfTheExe()
+        {
+            foreach (var (options, expected) in new[] { ("", "OnCommitted"), ("/u ", "OnAfterUninstall") })
+            {
+                var installUtil = Process.Start(new ProcessStartInfo("mono", $"/usr/lib/mono/4.5/installutil.exe {options}TasksService.exe")
+                {
+                    // installutil takes an argument starting with '/' for an option, so the path is relative.
+                    WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true
+                })!;
+                string output = installUtil.StandardOutput.ReadToEnd();
+                installUtil.WaitForExit();
+
+                Assert.True(installUtil.ExitCode == 0, output);
+                Assert.Contains(expected, output);
+            }
+        }
+    }
+}
