@@ -52,7 +52,7 @@ namespace TasksService.Tests
             byte[] satellite = Module(name + ".resources", "1.0.0.0", "ro");
             Insert(name, "1.0.0.0", module);
             Insert(name + ".resources", "1.0.0.0", satellite, "ro");
-            int before = ServiceTests.LogLines().Length;
+            int before = LogTests.LogLines().Length;
 
             Assert.Equal(name, Assembly.Load(name).GetName().Name);
             Assert.Equal("ro", Assembly.Load($"{name}.resources, Culture=ro").GetName().CultureName);
@@ -60,7 +60,7 @@ namespace TasksService.Tests
             string file = Path.Combine(Bin, name + ".dll");
             Assert.Equal(module, File.ReadAllBytes(file));
             Assert.Equal(satellite, File.ReadAllBytes(Path.Combine(Bin, "ro", name + ".resources.dll")));
-            string[] log = ServiceTests.LogLines().Skip(before).ToArray();
+            string[] log = LogTests.LogLines().Skip(before).ToArray();
             Assert.Contains($"[DLD] {file}", log);
             Assert.Contains($"[LDD] {file}", log);
         }

@@ -7,8 +7,7 @@ using Xunit;
 
 namespace TasksService.Tests
 {
-    [Collection("NORTEDOR")]
-    public class ServiceTests
+    public class LogTests
     {
         private static string LogFile => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", $"log_x_{DateTime.Now:yyyy-MM-dd}.txt");
 
@@ -26,22 +25,29 @@ namespace TasksService.Tests
             int Line(string text) => Array.FindIndex(lines, l => Regex.IsMatch(l, $@"^\[\d{{4}}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{{3}}\] {text}$"));
             Assert.True(Line(first) >= 0 && Line(second) > Line(first), string.Join("\n", lines));
         }
+    }
 
+    [Collection("NORTEDOR")]
+    public class ServiceTests
+    {
         [Fact]
         public void StartDebugThenStopDebug_LogsStartThenStop()
         {
-            int before = LogLines().Length;
+            int before = LogTests.LogLines().Length;
 
             var service = new TasksService();
             service.StartDebug();
             service.StopDebug();
 
-            string[] lines = LogLines().Skip(before).ToArray();
+            string[] lines = LogTests.LogLines().Skip(before).ToArray();
             int start = Array.FindIndex(lines, l => l.EndsWith("] --- START ---"));
             Assert.True(start >= 0 && Array.FindIndex(lines, l => l.EndsWith("] --- STOP ---")) > start, string.Join("\n", lines));
             Assert.DoesNotContain(lines.Take(start), l => l.Contains("Exception"));
         }
+    }
 
+    public class InstallTests
+    {
         [Fact]
         public void InstallUtil_RunsTheProjectInstallerOfTheExe()
         {
