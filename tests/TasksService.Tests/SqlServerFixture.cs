@@ -29,7 +29,16 @@ namespace TasksService.Tests
             string schema = Path.Combine(root, "src", "TasksService", "module_net.sql");
 
             _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{server}\" YOUR_PASSWORD \"{schema}\"") { UseShellExecute = false })!;
-            Run = new Run();
+            try
+            {
+                Run = new Run();
+            }
+            catch (Exception)
+            {
+                // xunit does not dispose a fixture whose constructor throws.
+                Dispose();
+                throw;
+            }
         }
 
         internal static void Execute(string sql, params (string name, object value)[] parameters)
