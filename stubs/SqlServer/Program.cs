@@ -189,18 +189,17 @@ void Rpc(byte[] msg, BinaryWriter w)
         byte[]? data = null;
         if (max == 0xFFFF)
         {
+            // PLP: total length (all ones for NULL), then chunks, each with its length, up to an empty one
             bool isNull = BitConverter.ToUInt64(msg, p) == ulong.MaxValue;
-            var plp = new MemoryStream();
-            for (p += 8; !isNull; p += 4)
+            p += 8;
+            if (!isNull)
             {
-                int chunk = BitConverter.ToInt32(msg, p);
-                if (chunk == 0)
-                    break;
-                plp.Write(msg, p + 4, chunk);
-                p += chunk;
+                var plp = new MemoryStream();
+                for (int chunk; (chunk = BitConverter.ToInt32(msg, p)) != 0; p += 4 + chunk)
+                    plp.Write(msg, p + 4, chunk);
+                p += 4;
+                data = plp.ToArray();
             }
-            data = isNull ? null : plp.ToArray();
-            p += isNull ? 0 : 4;
         }
         else
         {
