@@ -23,12 +23,12 @@ namespace TasksService
                     switch (string.Concat(args))
                     {
                         case "-install":
-                            // Runs the [RunInstaller] installers in this assembly; "/u"
-                            // uninstalls.
-                            ManagedInstallerClass.InstallHelper(new string[] { Assembly.GetExecutingAssembly().Location });
+                            // Runs the [RunInstaller] installers in the assembly that holds
+                            // ProjectInstaller; "/u" uninstalls.
+                            ManagedInstallerClass.InstallHelper(new string[] { typeof(TasksLib.ProjectInstaller).Assembly.Location });
                             break;
                         case "-uninstall":
-                            ManagedInstallerClass.InstallHelper(new string[] { "/u", Assembly.GetExecutingAssembly().Location });
+                            ManagedInstallerClass.InstallHelper(new string[] { "/u", typeof(TasksLib.ProjectInstaller).Assembly.Location });
                             break;
                     }
                 }

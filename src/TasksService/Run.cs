@@ -71,7 +71,7 @@ namespace TasksService
         #region Start / Stop
 
         /// <summary>
-        /// Failures are logged here and not rethrown, so OnStart carries on even when the task
+        /// Failures are logged here and rethrown, so OnStart does not carry on when the task
         /// manager did not start.
         /// </summary>
         public void Start()
@@ -89,6 +89,7 @@ namespace TasksService
             catch(Exception ex)
             {
                 TasksService.Log(ex.ToString());
+                throw;
             }
         }
 

@@ -25,8 +25,8 @@ namespace TasksService
         #region Start / Stop
 
         /// <summary>
-        /// When Run fails, the error is logged and OnStop runs. Returning normally leaves the
-        /// service reported as running with no task manager.
+        /// When Run fails, the error is logged, OnStop runs and the exception is rethrown, so the
+        /// service does not report a start that failed as running.
         /// </summary>
         protected override void OnStart(string[] args)
         {
@@ -41,6 +41,7 @@ namespace TasksService
             {
                 Log($"{ex}");
                 OnStop();
+                throw;
             }
         }
         protected override void OnStop()
@@ -103,10 +104,10 @@ namespace TasksService
                     {
                         _dirInfoLog.Create();
                     }
-                    // The date is read twice, so near midnight an entry can land in one day's file
-                    // with the next day's timestamp.
-                    string filePath = $"{_logDirectory}\\log_x_{DateTime.Now:yyyy-MM-dd}.txt";
-                    string textLog = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] {text}{Environment.NewLine}";
+                    // The date is read once, so an entry lands in the file of the day of its timestamp.
+                    DateTime now = DateTime.Now;
+                    string filePath = $"{_logDirectory}\\log_x_{now:yyyy-MM-dd}.txt";
+                    string textLog = $"[{now:yyyy-MM-dd HH:mm:ss.fff}] {text}{Environment.NewLine}";
 
                     File.AppendAllText(filePath, textLog);
 

@@ -44,6 +44,26 @@ namespace TasksService.Tests
             Assert.True(start >= 0 && Array.FindIndex(lines, l => l.EndsWith("] --- STOP ---")) > start, string.Join("\n", lines));
             Assert.DoesNotContain(lines.Take(start), l => l.Contains("Exception"));
         }
+
+        [Fact]
+        public void StartDebug_WhenTheInstanceIsNotRunning_LogsStopAndThrows()
+        {
+            // The ServiceController stand-in counts the instance as running while its pid file is there.
+            string pidFile = Path.Combine(Path.GetTempPath(), "MSSQL$NORTEDOR.pid"), aside = pidFile + ".aside";
+            int before = LogTests.LogLines().Length;
+
+            File.Move(pidFile, aside);
+            try
+            {
+                Assert.Throws<System.ServiceProcess.TimeoutException>(() => new TasksService().StartDebug());
+            }
+            finally
+            {
+                File.Move(aside, pidFile);
+            }
+
+            Assert.Contains(LogTests.LogLines().Skip(before), l => l.EndsWith("] --- STOP ---"));
+        }
     }
 
     public class InstallTests
