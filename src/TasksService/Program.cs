@@ -1,7 +1,6 @@
 using System;
 using System.Configuration.Install;
 using System.Linq;
-using System.Reflection;
 using System.ServiceProcess;
 
 namespace TasksService
