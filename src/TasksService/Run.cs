@@ -44,16 +44,16 @@ namespace TasksService
         {
             try
             {
-                string srvname = $@"(local)\{"NORTEDOR"}";
+                string srvname = @"(local)\NORTEDOR";
 
-                using (ServiceController sc = new ServiceController("MSSQL$" + "NORTEDOR"))
+                using (ServiceController sc = new ServiceController("MSSQL$NORTEDOR"))
                 {
                     // Throws System.ServiceProcess.TimeoutException if the service is not running
                     // within 30 seconds. The exception leaves the constructor.
                     sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                 }
 
-                _connectionString = $@"Server={srvname};database=nortedor;integrated security=false;user id=sa;password={"YOUR_PASSWORD"};Persist Security Info=false;MultipleActiveResultSets=True;Connection Timeout=30;Application Name=Nexus Tasks Service;Max Pool Size=300;Pooling=true";
+                _connectionString = $@"Server={srvname};database=nortedor;integrated security=false;user id=sa;password=YOUR_PASSWORD;Persist Security Info=false;MultipleActiveResultSets=True;Connection Timeout=30;Application Name=Nexus Tasks Service;Max Pool Size=300;Pooling=true";
                 VerificareConexiune();
 
                 // Subscribed only after the connection check, because the handler opens its own
@@ -131,7 +131,7 @@ namespace TasksService
                     }
                     catch (Exception ex)
                     {
-                        TasksService.Log("Incercare deschidere conexiune #"+ (i + 1).ToString().Trim() + Environment.NewLine + ex.Message);
+                        TasksService.Log("Incercare deschidere conexiune #" + (i + 1) + Environment.NewLine + ex.Message);
 
                         Thread.Sleep(5 * 1000);
                     }
