@@ -1,6 +1,5 @@
 using System;
 using System.Configuration.Install;
-using System.Linq;
 using System.ServiceProcess;
 
 namespace TasksService

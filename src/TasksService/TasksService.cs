@@ -1,8 +1,6 @@
 using System;
 using System.ServiceProcess;
-using TasksLib;
 using System.IO;
-using System.Data.SqlClient;
 
 namespace TasksService
 {
